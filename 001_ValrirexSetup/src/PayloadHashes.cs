@@ -4,8 +4,8 @@ namespace Valrirex.Setup {
     /// Payload.Resource.
     /// </summary>
     public static class PayloadHashes {
-        public const string Plugin = "5a6a528173417884c3fd2c86cc0b0f2cf3e863333f911c94ed0422462f0ad2f1";
-        public const string Updater = "57b226dd252c95d2ff5c6bf1429859b97b861ecd2c1484b0a924b5a7f35ae52e";
-        public const string Package = "b6713d2fc00953c35f439f3a42c3d83395d045b0ffe9725189f4a86ba166053d";
+        public const string Plugin = "8531f5828ce09bb2436e98fd422f1d6c8a661da00524799b1cf68ae4831d7a40";
+        public const string Updater = "294c5464c3a7d6fbf08d444233cb6af72ce244584996ac70c838ee53d0783fc2";
+        public const string Package = "ad75f77bb7513145dbb74f8b438ec2e3a686e034b66487872cf44d541010848a";
     }
 }

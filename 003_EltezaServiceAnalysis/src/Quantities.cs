@@ -246,8 +246,8 @@ namespace Elteza.ServiceAnalysis
             return r;
         }
 
-        private static IEnumerable<object[]> Rows(object[] header, IEnumerable<object[]> rows) { yield return header; foreach (object[] r in rows) yield return r; }
-        private static object Available(IEnumerable<double?> values) {
+        internal static IEnumerable<object[]> Rows(object[] header, IEnumerable<object[]> rows) { yield return header; foreach (object[] r in rows) yield return r; }
+        internal static object Available(IEnumerable<double?> values) {
             List<double?> v=values.Where(x=>x.HasValue).ToList();
             // Null means no element had a value, which keeps "unknown" apart from a true total of
             // 0.

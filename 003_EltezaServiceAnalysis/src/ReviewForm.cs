@@ -7,6 +7,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.DocumentParts;
+using Application = System.Windows.Forms.Application;
 
 namespace Elteza.ServiceAnalysis
 {
