@@ -245,6 +245,7 @@ namespace Valrirex.Setup {
             action.BackColor = Color.FromArgb(14, 92, 76); action.ForeColor = Color.White; action.FlatStyle = FlatStyle.Flat;
             action.Click += delegate { Run(); }; Controls.Add(action);
             var close = new Button { Text = "Close", DialogResult = DialogResult.Cancel };
+            close.Click += delegate { Close(); };
             close.SetBounds(550, 440, 65, 36); Controls.Add(close); CancelButton = close;
         }
 
