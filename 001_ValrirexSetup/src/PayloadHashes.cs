@@ -4,8 +4,8 @@ namespace Valrirex.Setup {
     /// Payload.Resource.
     /// </summary>
     public static class PayloadHashes {
-        public const string Plugin = "a407c67fbd1bda73899a48a99be54d0042a64c9010844431f499976437427fe3";
-        public const string Updater = "3f14102d89744d8ceef501bb3abf8b1d360ed05016b66c133c5c6f33b981f353";
+        public const string Plugin = "2da9d3542dfa531af58d37da4a9715c82bdd59bc94380bfb8123c0ad38a597c7";
+        public const string Updater = "45511018189ec24efd22ed6f526556c304d876e72328dd46fd016fe21ed7aaed";
         public const string Package = "ad75f77bb7513145dbb74f8b438ec2e3a686e034b66487872cf44d541010848a";
     }
 }

@@ -27,9 +27,9 @@ namespace Valrirex.Setup {
 
         public static bool NavisRunning() {
             string[] names = { "Roamer", "Navisworks" };
-            // Each Process returned is disposed while Any checks for a match. The names are
+            // Every Process returned is disposed, not only the first match. The names are
             // checked without extension.
-            return names.Any(name => Process.GetProcessesByName(name).Any(p => { using (p) { return true; } }));
+            return names.Any(name => { var found = Process.GetProcessesByName(name); foreach (var p in found) p.Dispose(); return found.Length > 0; });
         }
 
         public static bool NavisInstalled() {

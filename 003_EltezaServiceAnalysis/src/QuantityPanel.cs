@@ -75,14 +75,16 @@ namespace Elteza.ServiceAnalysis
 
             var header = new Panel { Dock = DockStyle.Top, Height = 55, Padding = new Padding(10, 6, 10, 6) };
             // The logo is copied into a new Bitmap because an image loaded by Image.FromStream
-            // needs its stream kept open, and this stream is disposed after the using block.
+            // needs its stream kept open; the stream and the loaded image are disposed after the
+            // using blocks.
             using (var stream = typeof(QuantityPanel).Assembly.GetManifestResourceStream("Elteza.ServiceAnalysis.Assets.valrirex-logo.png"))
-            if (stream != null) header.Controls.Add(new PictureBox
+            using (var logo = stream != null ? Image.FromStream(stream) : null)
+            if (logo != null) header.Controls.Add(new PictureBox
             {
                 Dock = DockStyle.Left,
                 Width = 150,
                 SizeMode = PictureBoxSizeMode.Zoom,
-                Image = new Bitmap(Image.FromStream(stream))
+                Image = new Bitmap(logo)
             });
             header.Controls.Add(new Label { Text = "Quantity Plugin  ·  0.7.0", AutoSize = true, Location = new Point(190, 16), Font = new Font("Segoe UI", 13f) });
             // This button bypasses Run, so it still works while an operation is running and the
@@ -207,7 +209,7 @@ namespace Elteza.ServiceAnalysis
                 // When idle, the current profile is saved on close.
                 if (busy) { cancel = true; args.Cancel = true; } else Persist();
             };
-            Run(() => { LoadPreferences(); CommercialAccess.Start(); RefreshCategories(); });
+            Run(() => { string notice = LoadPreferences(); CommercialAccess.Start(); RefreshCategories(); if (notice != null) status.Text = notice + " " + status.Text; });
         }
 
         /// <summary>
@@ -515,12 +517,13 @@ namespace Elteza.ServiceAnalysis
             mode.SelectedIndex = profile.ReportMode == 0 ? 0 : 1;
             BindProperties();
         }
-        private void LoadPreferences()
+        private string LoadPreferences()
         {
             // A profile that cannot be read leaves the panel on recommended columns instead of
-            // stopping the load.
-            try { if (File.Exists(preferences)) ApplyProfile(preferences); }
-            catch { status.Text = "Saved profile could not be read. Recommended columns will be used."; }
+            // stopping the load. The notice is returned, so that OnLoad shows it after the
+            // category refresh has written its own status.
+            try { if (File.Exists(preferences)) ApplyProfile(preferences); return null; }
+            catch { return "Saved profile could not be read. Recommended columns will be used."; }
         }
         private void Persist()
         {

@@ -158,6 +158,6 @@ namespace Elteza.ServiceAnalysis
         /// Loaded settings only fill the fields and options; the current session and its results
         /// are not changed until the next analysis.
         /// </summary>
-        void LoadSettings(){var f=Pick(false,"VALRIREX settings|*.json","");if(f!=null){options=Store.Load<Options>(f);options.Validate();area.Text=options.Area;level.Text=options.LevelFilter;zone.Text=options.ZoneFilter;axis.SelectedIndex=options.Axis;grouping.Value=(decimal)options.GroupM;all.Checked=!options.SelectionOnly;}}
+        void LoadSettings(){var f=Pick(false,"VALRIREX settings|*.json","");if(f!=null){var o=Store.Load<Options>(f);o.Validate();options=o;area.Text=options.Area;level.Text=options.LevelFilter;zone.Text=options.ZoneFilter;axis.SelectedIndex=options.Axis;grouping.Value=(decimal)options.GroupM;all.Checked=!options.SelectionOnly;}}
     }
 }
