@@ -4,8 +4,8 @@ namespace Valrirex.Setup {
     /// Payload.Resource.
     /// </summary>
     public static class PayloadHashes {
-        public const string Plugin = "9dac31c1bd841aea6c75476dd2aad857723b98fde0f4bca2199522234dbdf32d";
-        public const string Updater = "4e3dd36bf34564a8b07d4bcb17d57e1beede2fa19cea564c7be62d28f285cc09";
+        public const string Plugin = "203bd25971fa67b4fdbfeb11c203a4fca9ce5e8dda42a8701e0f97a8438dc5ba";
+        public const string Updater = "c520fdb918316a27df486ac4322001b8b705feb71f96eb5d15ffadd97bfe8d15";
         public const string Package = "ad75f77bb7513145dbb74f8b438ec2e3a686e034b66487872cf44d541010848a";
     }
 }
