@@ -41,9 +41,9 @@ namespace Elteza.ServiceAnalysis
                 if (cancel != null && cancel()) throw new OperationCanceledException();
             }
             Group(s, cancel);
-            foreach (var done in s.Services.GroupBy(v => v.Zone + "\u001f" + v.Level))
+            foreach (var zoneLevel in s.Services.GroupBy(v => v.Zone + "\u001f" + v.Level))
             {
-                List<Service> ls = done.ToList();
+                List<Service> ls = zoneLevel.ToList();
                 double start = o.StartM.HasValue ? o.StartM.Value : ls.Min(v => v.Min.At(o.Axis));
                 double end = o.EndM.HasValue ? o.EndM.Value : ls.Max(v => v.Max.At(o.Axis));
                 var events = new SortedDictionary<double, List<Tuple<Service, bool>>>();
@@ -62,10 +62,10 @@ namespace Elteza.ServiceAnalysis
                     // service starts or ends. Gaps with no active service, or shorter than
                     // MinSegmentM, produce no segment.
                     if (e.Key - current >= o.MinSegmentM && active.Count > 0) {
-                        Segment z = new Segment { Id = "SEG-" + Hash(done.Key) + "-" + (++serial).ToString("D4"), Zone = ls[0].Zone, Level = ls[0].Level, StartM = current, EndM = e.Key };
-                        z.ServiceIds = active.Keys.OrderBy(x => x).ToList();
-                        z.Signature = Hash(string.Join(";", active.Values.Select(v => Signature(v, o)).OrderBy(x=>x)));
-                        s.Segments.Add(z);
+                        Segment segment = new Segment { Id = "SEG-" + Hash(zoneLevel.Key) + "-" + (++serial).ToString("D4"), Zone = ls[0].Zone, Level = ls[0].Level, StartM = current, EndM = e.Key };
+                        segment.ServiceIds = active.Keys.OrderBy(x => x).ToList();
+                        segment.Signature = Hash(string.Join(";", active.Values.Select(v => Signature(v, o)).OrderBy(x=>x)));
+                        s.Segments.Add(segment);
                     }
                     // Ends are applied before starts at the same station, so a service that stops
                     // where another begins does not appear in both neighbouring stretches.

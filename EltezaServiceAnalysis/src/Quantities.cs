@@ -24,16 +24,16 @@ namespace Elteza.ServiceAnalysis
         }
 
         private static string Category(ModelItem item) {
-            List<ModelItem> a=item.AncestorsAndSelf.ToList();
+            List<ModelItem> ancestors=item.AncestorsAndSelf.ToList();
             // The category is the ancestor just below the top, that is, a top-level child of the
             // model root. An item with no ancestors is "Uncategorized".
-            return a.Count>1 ? a[a.Count-2].DisplayName : "Uncategorized";
+            return ancestors.Count>1 ? ancestors[ancestors.Count-2].DisplayName : "Uncategorized";
         }
 
         public static List<ModelSourceChoice> Sources(Document d) {
-            List<ModelSourceChoice> a=new List<ModelSourceChoice>(); int b=0;
-            foreach(Model c in d.Models){string source=NavisworksAdapter.CleanSource(c.FileName);a.Add(new ModelSourceChoice{Id=(b++).ToString(System.Globalization.CultureInfo.InvariantCulture),Name=SourceName(source)});}
-            return a;
+            List<ModelSourceChoice> sources=new List<ModelSourceChoice>(); int index=0;
+            foreach(Model model in d.Models){string source=NavisworksAdapter.CleanSource(model.FileName);sources.Add(new ModelSourceChoice{Id=(index++).ToString(System.Globalization.CultureInfo.InvariantCulture),Name=SourceName(source)});}
+            return sources;
         }
 
         /// <summary>
@@ -81,10 +81,10 @@ namespace Elteza.ServiceAnalysis
                 Node node=stack.Pop(); string itemName=node.Item.DisplayName ?? ""; string sampleKey=node.ModelKey+"|"+node.Category; int seen; sampleCounts.TryGetValue(sampleKey,out seen); if(options!=null && options.SamplesPerSourceCategory>0 && seen>=options.SamplesPerSourceCategory) continue;
                 // A display name ending in a bracketed number, such as "Duct [12345]", marks the
                 // element that owns the geometry under it.
-                bool valueCut = System.Text.RegularExpressions.Regex.IsMatch(itemName,@"\[\d+\]$");
+                bool isOwner = System.Text.RegularExpressions.Regex.IsMatch(itemName,@"\[\d+\]$");
                 // Children copy Owner and OwnerPath, so every geometry node below this one reports
                 // the owner instead of itself.
-                if(valueCut) { node.Owner=node.Item; node.OwnerPath=node.Path; }
+                if(isOwner) { node.Owner=node.Item; node.OwnerPath=node.Path; }
                 if(node.Item.HasGeometry) {
                     ModelItem actual=node.Owner ?? node.Item; string actualPath=node.OwnerPath ?? node.Path;
                     // Deduplication uses the owner path, so an owner with many geometry

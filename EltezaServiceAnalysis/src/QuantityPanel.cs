@@ -96,11 +96,11 @@ namespace Elteza.ServiceAnalysis
             Button(filters, "Refresh", RefreshCategories); filters.Controls.Add(preset); Button(filters, "Apply", () => ApplyPreset(false)); Button(filters, "Add", () => ApplyPreset(true));
             Button(filters, "All", () => SetChecks(c => true)); Button(filters, "Clear", () => SetChecks(c => false));
             Button(filters, "Scan sample", () => Discover(false)); Button(filters, "Scan all", () => Discover(true));
-            selectedOnly.CheckedChanged += (s, e) => Invalidate();
-            // ItemCheck fires before the checked state changes, so Invalidate is posted with
+            selectedOnly.CheckedChanged += (s, e) => InvalidateScan();
+            // ItemCheck fires before the checked state changes, so InvalidateScan is posted with
             // BeginInvoke to run after the change, when Chosen() already sees the new state.
             // Programmatic checks made while filling or busy are ignored.
-            categories.ItemCheck += (s, e) => { if (!filling && !busy) BeginInvoke(new Action(Invalidate)); };
+            categories.ItemCheck += (s, e) => { if (!filling && !busy) BeginInvoke(new Action(InvalidateScan)); };
             var categoryHeader = new Label { Text = "Categories", Dock = DockStyle.Top, Height = 36, Padding = new Padding(8), Font = new Font(Font, FontStyle.Bold) };
             work.Panel1.Padding = new Padding(8);
             work.Panel1.Controls.Add(categories);
@@ -245,7 +245,7 @@ namespace Elteza.ServiceAnalysis
         /// Dropping the scan and clearing scanKey makes Columns() throw until the user scans again,
         /// so an export can never use properties from an earlier scope.
         /// </summary>
-        private void Invalidate() { scan = null; scanKey = ""; properties.Rows.Clear(); systems.Items.Clear(); categoryPicker.Items.Clear(); discovery.Text = "Scan properties for the checked categories."; status.Text = Chosen().Count + " categories selected. Choose Scan sample or Scan all."; }
+        private void InvalidateScan() { scan = null; scanKey = ""; properties.Rows.Clear(); systems.Items.Clear(); categoryPicker.Items.Clear(); discovery.Text = "Scan properties for the checked categories."; status.Text = Chosen().Count + " categories selected. Choose Scan sample or Scan all."; }
 
         private void RefreshCategories()
         {
@@ -269,7 +269,7 @@ namespace Elteza.ServiceAnalysis
                 foreach (var category in list) categories.Items.Add(category, !retained || selected.Contains(category.Name));
             }
             finally { filling = false; }
-            Invalidate(); status.Text = modelSources.Count + " model sources · " + list.Count + " categories. Select categories, then scan their properties.";
+            InvalidateScan(); status.Text = modelSources.Count + " model sources · " + list.Count + " categories. Select categories, then scan their properties.";
         }
 
         private void SetChecks(Func<CategoryInfo, bool> rule)
@@ -277,7 +277,7 @@ namespace Elteza.ServiceAnalysis
             filling = true;
             try { for (int i = 0; i < categories.Items.Count; i++) categories.SetItemChecked(i, rule((CategoryInfo)categories.Items[i])); }
             finally { filling = false; }
-            Invalidate();
+            InvalidateScan();
         }
 
         private void ApplyPreset(bool add)
@@ -387,7 +387,7 @@ namespace Elteza.ServiceAnalysis
             status.Text = "All discovered source properties selected for every checked category. Adjust individual columns above.";
         }
 
-        private QuantityExportOptions Options(bool keep)
+        private QuantityExportOptions ExportOptions(bool keep)
         {
             return new QuantityExportOptions
             {
@@ -428,7 +428,7 @@ namespace Elteza.ServiceAnalysis
             var table = new DataTable();
             foreach (string header in new[] { "Category", "Element ID", "System name" }) table.Columns.Add(header, typeof(string));
             for (int i = 0; i < selected.Count; i++) table.Columns.Add((i + 1) + " · " + selected[i].Header, typeof(string));
-            foreach (var row in Quantities.ReadElements(Autodesk.Navisworks.Api.Application.ActiveDocument, Chosen(), selectedOnly.Checked, Options(true), Stop()).Take(20))
+            foreach (var row in Quantities.ReadElements(Autodesk.Navisworks.Api.Application.ActiveDocument, Chosen(), selectedOnly.Checked, ExportOptions(true), Stop()).Take(20))
             {
                 var values = new List<object>{ row.Category, row.SourceElementId, row.SystemName };
                 var data = row.Properties.ToDictionary(p => p.Key);
@@ -449,7 +449,7 @@ namespace Elteza.ServiceAnalysis
                 // The columns are resolved before the save dialog opens, so a stale scope or
                 // missing properties fail before the user picks a file.
                 List<PropertyDefinition> columns = mode.SelectedIndex == 1 ? Columns() : null;
-                var options = Options(mode.SelectedIndex == 1);
+                var options = ExportOptions(mode.SelectedIndex == 1);
                 string file;
                 using (var save = new SaveFileDialog { Title = "Quantity export", Filter = "Excel workbook|*.xlsx", FileName = mode.SelectedIndex == 1 ? "Element-properties.xlsx" : "Quantity-report.xlsx" })
                 {
