@@ -20,7 +20,7 @@ namespace Elteza.ServiceAnalysis
             licence = new TextBox { Multiline = true, Height = 105, Dock = DockStyle.Top, ScrollBars = ScrollBars.Vertical };
             poll = new Timer { Interval = 2500 };
             var body = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(14) };
-            body.Controls.Add(new Label { Text = "Version 0.7.0 · Navisworks " + 2027, AutoSize = true });
+            body.Controls.Add(new Label { Text = "Version 0.7.0 · Navisworks " + CommercialTrust.NavisworksYear, AutoSize = true });
             body.Controls.Add(new Label { Text = "Device fingerprint · send this to the VALRIREX administrator", AutoSize = true, Margin = new Padding(0, 12, 0, 5) });
             body.Controls.Add(new TextBox { Text = CommercialAccess.Client.Device, ReadOnly = true, Width = 620 });
             var actions = new FlowLayoutPanel { Width = 625, Height = 45 };
@@ -94,7 +94,7 @@ namespace Elteza.ServiceAnalysis
             // The manifest is accepted only if it verifies against this embedded public key for
             // the "update" purpose at the current Unix time; the fields shown below are read from
             // the verified result, not from the raw response.
-            var verified = SignedToken.Verify(manifest, "<RSAKeyValue><Modulus>xqWx55bplG/efFQ6oTkfXCt1kOoqHtK4pu2EUL5jqrE9ufSqZntK84l/c1/DX6u9FcLXIf5ln0WXuxhdNe6qPxZCPcN0yyVVahHzEVzitc5RTAJEFNs02jzXq1fZJhP6vIqJKonETraAcOFKvHb4qDP7py7d/vlkqp8qgabgXhLVX33On6hY443tQuhg/Lml3KNzppgxMAr46hmEMDV6W0a703yEaRINsko7j+2KtcpS71MriyONJUWXSxmLqZ9jX7TNY/IOrGriEBbHzRepNHSVAnhvF0TO7f1TLqrWR/YFf2D2dasJCZ+u23KAuU1nkhyd1ybls/3jvixX5DpHYu0v+jI9x8AGzA8TOfcZM0E7uwzN//tPUNOAqTEDqBb97g5jAlAKx+he3c+ylZdgaddzODC9GdDe7PkfNqZzATaznCOzeC3Jt39i2ePXeh0w7wCFoowwusOuT/+haq8TWRoehU0K/Ce+9e8PInBXXYOrmxaxk/Wk/zcOgo/Ky4Nb</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", "update", LicenceClient.UnixNow());
+            var verified = SignedToken.Verify(manifest, CommercialTrust.UpdatePublicKey, "update", LicenceClient.UnixNow());
             status.Text = "Version " + SignedToken.Text(verified, "version") + " is available for Navisworks " + SignedToken.Text(verified, "year") + ". Close Navisworks before installation.";
             if (MessageBox.Show(this, "Download and schedule this signed update? Installation will wait for Navisworks to close.", "VALRIREX update", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
             var updater = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(AccountForm).Assembly.Location), "VALRIREX.Updater.exe");

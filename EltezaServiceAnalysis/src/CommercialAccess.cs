@@ -78,7 +78,7 @@ namespace Elteza.ServiceAnalysis
                         {
                             var manifest = SignedToken.Verify(SignedToken.Text(result, "manifest"), PublicKey, "update", LicenceClient.UnixNow());
                             // Rejects manifests whose "year" value is anything other than 2027.
-                            if (SignedToken.Number(manifest, "year") != 2027L) throw new AccessDeniedException("Wrong update year.");
+                            if (SignedToken.Number(manifest, "year") != CommercialTrust.NavisworksYear) throw new AccessDeniedException("Wrong update year.");
                             UpdateNotice = "Update " + SignedToken.Text(manifest, "version") + " available · open Account & updates.";
                         } else UpdateNotice = "";
                     } catch { UpdateNotice = "Could not check for updates. Open Account & updates to retry."; }

@@ -62,7 +62,7 @@ public static class NavisworksAdapter {
    // Filters match by substring without case, so "L1" also matches "L10".
    if(!string.IsNullOrWhiteSpace(o.LevelFilter)&&svc.Level.IndexOf(o.LevelFilter,StringComparison.OrdinalIgnoreCase)<0) continue;
    if(!string.IsNullOrWhiteSpace(o.ZoneFilter)&&svc.Zone.IndexOf(o.ZoneFilter,StringComparison.OrdinalIgnoreCase)<0) continue;
-   var lenProp=Find(svc,o.Map["Length"]); svc.LengthM=lenProp==null?(double?)null:lenProp.LengthM; svc.LengthSource=lenProp==null?"Unavailable":lenProp.Category+"|"+lenProp.Name;
+   var lenProp=Find(svc,o.Map["Length"]); svc.LengthM=lenProp==null?null:lenProp.LengthM; svc.LengthSource=lenProp==null?"Unavailable":lenProp.Category+"|"+lenProp.Name;
    // NaN or negative source lengths are dropped rather than reported as zero.
    if(svc.LengthM.HasValue&&(double.IsNaN(svc.LengthM.Value)||svc.LengthM.Value<0)) { svc.LengthM=null; svc.LengthSource="Invalid source length"; }
    V size=svc.Max-svc.Min; int axis=Analyzer.Longest(size); var dims=new[]{size.X,size.Y,size.Z}.OrderByDescending(v=>v).ToArray();

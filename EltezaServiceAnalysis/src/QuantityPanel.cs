@@ -413,10 +413,9 @@ namespace Elteza.ServiceAnalysis
             // tried before the choices are rejected.
             if (!scan.Complete && MissingSavedProperties()) Discover(true);
             if (MissingSavedProperties()) throw new InvalidOperationException("Some saved property choices are unavailable in these models. Choose Recommended or All properties to reset the choices, then select the columns you need.");
-            var selected = scan.Categories.Values.Where(c => Chosen().Contains(c.Category))
+            return scan.Categories.Values.Where(c => Chosen().Contains(c.Category))
                 .SelectMany(c => c.Properties.Where(p => Keys(c.Category).Contains(p.Key) && (calculations.Checked || !QuantityRules.IsCalculation(p.Key))))
                 .GroupBy(p => p.Key).Select(g => g.First()).ToList();
-            return selected;
         }
 
         private void ReadPreview()

@@ -275,7 +275,7 @@ namespace Elteza.ServiceAnalysis
                     {
                         // π/4, so volume = π/4 × L × d²; e.g. L = 2 m and d = 0.1 m give about
                         // 0.0157 m3.
-                        const double Pi4 = 0.7853981633974483;
+                        const double Pi4 = Math.PI / 4;
                         double section = Pi4 * e.LengthM.Value;
                         double capacity = inside.HasValue ? section * inside.Value * inside.Value : double.NaN;
                         double outerVolume = outer.HasValue ? section * outer.Value * outer.Value : double.NaN;

@@ -131,7 +131,7 @@ namespace Elteza.ServiceAnalysis
                 string name="VALRIREX "+session.RunId+" | "+part.Key;
                 // A set is skipped when a set with the same name exists under either prefix, so
                 // repeated runs add nothing twice.
-                if(((GroupItem)d.SelectionSets.RootItem).Children.Any(v=>v.DisplayName==name||v.DisplayName=="Elteza "+session.RunId+" | "+part.Key))continue;
+                if(d.SelectionSets.RootItem.Children.Any(v=>v.DisplayName==name||v.DisplayName=="Elteza "+session.RunId+" | "+part.Key))continue;
                 var c=new ModelItemCollection();
                 // The ID is re-hashed from source, path and the current instance GUID; if it
                 // differs, the object changed since analysis and the whole operation stops before

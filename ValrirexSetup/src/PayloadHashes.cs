@@ -4,8 +4,8 @@ namespace Valrirex.Setup {
     /// Payload.Resource.
     /// </summary>
     public static class PayloadHashes {
-        public const string Plugin = "1bdad30a26f8210f8897cad96031c16ae078cedfae9ff97aed892ccb458b3d65";
-        public const string Updater = "421c763fa5f84a7e784195394f7c5e56fa26406fd8da8d20be10ac3e8baacf42";
+        public const string Plugin = "5c52c01a4f5b13cacb675fad50dc739a66ba35a7b41b1d46c7bcea559cb4686e";
+        public const string Updater = "0cd9348fd83f80c377947900d6fe3f5c1488f24364e7ad6c51eb7730c2b585ec";
         public const string Package = "ad75f77bb7513145dbb74f8b438ec2e3a686e034b66487872cf44d541010848a";
     }
 }
